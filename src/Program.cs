@@ -20,7 +20,7 @@ namespace RLP_XMLAuswerter
     {
         #region // = Connect Url 
 
-        public const string ConnectServiceUrl = @"https://connectapi.feuersoftware.com";
+        public static readonly string ConnectServiceUrl = Environment.GetEnvironmentVariable("CONNECT_SERVICE_URL") ?? @"https://connectapi.feuersoftware.com";
         #endregion
 
 
