@@ -6,8 +6,8 @@ namespace RLP_XMLAuswerter.Tests
 {
     public class ProgramTests
     {
-        [Fact]
-        public void StartOhneVierParameterNenntDieParameterUndGehtNichtWeiter()
+        // Das gebaute Programm, gestartet wie ein Benutzer es startet, in einem eigenen Arbeitsordner (logfile.txt)
+        internal static ProcessStartInfo Programmstart(params string[] args)
         {
             var start = new ProcessStartInfo("dotnet")
             {
@@ -17,9 +17,15 @@ namespace RLP_XMLAuswerter.Tests
                 RedirectStandardInput = true,
             };
             start.ArgumentList.Add(Path.Combine(System.AppContext.BaseDirectory, "RLP_XMLAuswerter.dll"));
-            start.ArgumentList.Add("localhost");
-            start.ArgumentList.Add("alarm");
-            using var process = Process.Start(start);
+            foreach (var arg in args)
+                start.ArgumentList.Add(arg);
+            return start;
+        }
+
+        [Fact]
+        public void StartOhneVierParameterNenntDieParameterUndGehtNichtWeiter()
+        {
+            using var process = Process.Start(Programmstart("localhost", "alarm"));
             var output = process.StandardOutput.ReadToEnd();
             Assert.True(process.WaitForExit(30000));
 
