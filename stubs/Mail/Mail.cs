@@ -63,8 +63,6 @@ namespace Limilabs.Client.IMAP
 
         public void Dispose()
         {
-            if (client.IsConnected)
-                client.Disconnect(true);
             client.Dispose();
         }
     }
