@@ -86,14 +86,14 @@ namespace RLP_XMLAuswerter
 
             while (true)
             {
-                Check4NewEmails(emailserver, user, password);
+                await Check4NewEmails(emailserver, user, password);
 
                 // 15 Sekunden warten
                 Thread.Sleep(15000);
             }
         }
 
-        private static async void Check4NewEmails(string emailserver, string user, string password)
+        private static async Task Check4NewEmails(string emailserver, string user, string password)
         {
             try
             {
@@ -287,7 +287,11 @@ namespace RLP_XMLAuswerter
                                     Logger.Info($"EINSATZMITTEL: {VehicleList.Count} Fahrzeuge");
                                     Logger.Info("".PadRight(59, '='));
                                     Logger.Info("Starte Upload nach Connect");
-                                    await ConnectUpload(ConnectAPIKey, model);
+                                    if (await ConnectUpload(ConnectAPIKey, model) == null)
+                                    {
+                                        // Upload fehlgeschlagen --> Email wieder als ungelesen markieren, beim nächsten Abruf erneut versuchen
+                                        imap.MarkMessageUnseenByUID(uid);
+                                    }
                                 }
                             }
                             catch (Exception ex)

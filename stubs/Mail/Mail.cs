@@ -61,6 +61,11 @@ namespace Limilabs.Client.IMAP
             }
         }
 
+        public void MarkMessageUnseenByUID(long uid)
+        {
+            client.Inbox.RemoveFlags(new UniqueId((uint)uid), MessageFlags.Seen, true);
+        }
+
         public void Dispose()
         {
             client.Dispose();

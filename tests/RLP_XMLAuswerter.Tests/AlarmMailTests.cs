@@ -34,14 +34,25 @@ namespace RLP_XMLAuswerter.Tests
             listener.Prefixes.Add($"http://127.0.0.1:{port}/");
             listener.Start();
             var empfangen = new ConcurrentQueue<(string Authorization, string Pfad, JObject Einsatz)>();
+            var fehlerGeschickt = false;
             Task.Run(async () =>
             {
                 while (listener.IsListening)
                 {
                     var context = await listener.GetContextAsync();
-                    var body = new StreamReader(context.Request.InputStream).ReadToEnd();
-                    empfangen.Enqueue((context.Request.Headers["Authorization"], context.Request.Url.PathAndQuery, JObject.Parse(body)));
-                    context.Response.OutputStream.Write(Encoding.UTF8.GetBytes("{}"));
+                    var einsatz = JObject.Parse(new StreamReader(context.Request.InputStream).ReadToEnd());
+                    if (!fehlerGeschickt && $"{einsatz["Keyword"]}".EndsWith(lauf))
+                    {
+                        // Der erste Upload dieses Laufs dauert länger als ein Abrufintervall und scheitert: er muss genau einmal wiederkommen
+                        fehlerGeschickt = true;
+                        Thread.Sleep(16000);
+                        context.Response.StatusCode = 500;
+                    }
+                    else
+                    {
+                        empfangen.Enqueue((context.Request.Headers["Authorization"], context.Request.Url.PathAndQuery, einsatz));
+                        context.Response.OutputStream.Write(Encoding.UTF8.GetBytes("{}"));
+                    }
                     context.Response.Close();
                 }
             });
@@ -71,7 +82,7 @@ namespace RLP_XMLAuswerter.Tests
             var ignoriert = "Email ist nicht Einsatzeröffnung wird ignoriert => (Probealarm " + lauf + ")";
             string Ausgabe() { lock (ausgabe) return ausgabe.ToString(); }
             var frist = DateTime.Now.AddSeconds(90);
-            while ((eigene.Count < 2 || !Ausgabe().Contains(ignoriert)) && DateTime.Now < frist)
+            while ((eigene.Select(e => $"{e.Einsatz["Keyword"]}").Distinct().Count() < 2 || !Ausgabe().Contains(ignoriert)) && DateTime.Now < frist)
             {
                 Thread.Sleep(500);
                 eigene = empfangen.Where(e => $"{e.Einsatz["Keyword"]}".EndsWith(lauf)).ToList();
