@@ -141,7 +141,7 @@ namespace RLP_XMLAuswerter
                                 {
                                     Logger.Debug("Lade Emailanhang...");
                                     var memoryStream = mime.GetMemoryStream();
-                                    var data = Encoding.ASCII.GetString(memoryStream.ToArray());
+                                    var data = Encoding.UTF8.GetString(memoryStream.ToArray());
                                     var deCode = System.Web.HttpUtility.HtmlDecode(data);
                                     deCode = deCode.Replace("<?xml version=\"1.0\" encoding=\"UTF-8\"?>", "<?xml version=\"1.0\" encoding=\"UTF-8\"?>" + System.Environment.NewLine + " <Einsatz>" + System.Environment.NewLine);
                                     deCode = deCode + Environment.NewLine + "</Einsatz>";

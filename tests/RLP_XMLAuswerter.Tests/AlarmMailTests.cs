@@ -59,7 +59,7 @@ namespace RLP_XMLAuswerter.Tests
 
             Zustellen("Einsatzeröffnung " + lauf, Anhang(
                 new[] { "4711", "2026-12-13 10:15:00", "Max Muster", "0123 456", "Notruf", "B3 Brand " + lauf, "Rauch", "Musterstadt", "Nord",
-                    "Hauptstra&#223;e", "12", "Wohnhaus", "Keller", "Hinterhof", "Personen im Gebaeude" },
+                    "Hauptstra&#223;e", "12", "Wohnhaus", "Keller", "Hinterhof", "Personen im Gebäude" },
                 "HLF 20", "DLK 23"));
             Zustellen("Einsatzeröffnung " + lauf, Anhang(
                 new[] { "99999999999", "2026-12-13 10:15:00", "Erika Muster", "", "Notruf", "H1 Hilfe " + lauf, "", "Musterdorf", "Musterdorf",
@@ -98,7 +98,7 @@ namespace RLP_XMLAuswerter.Tests
 
             var brand = eigene.Single(e => e.Einsatz.Value<string>("Keyword") == "B3 Brand " + lauf).Einsatz;
             Assert.Equal("Hauptstraße 12, Nord", brand.Value<string>("Address"));
-            Assert.Equal("Personen im Gebaeude", brand.Value<string>("Facts"));
+            Assert.Equal("Personen im Gebäude", brand.Value<string>("Facts"));
             Assert.Equal(4711, brand.Value<int>("Number"));
             Assert.Equal(new[] { "Ortszusatz=Hinterhof", "Objekt=Wohnhaus", "Meldender=Max Muster", "Unterobjekt=Keller", "Einsatzmittel=HLF 20, DLK 23" },
                 Eigenschaften(brand));
@@ -136,7 +136,7 @@ namespace RLP_XMLAuswerter.Tests
             message.To.Add(MailboxAddress.Parse("alarm@example.org"));
             message.Subject = betreff;
             var body = new BodyBuilder { TextBody = "Einsatzdaten im Anhang" };
-            body.Attachments.Add("einsatz.xml", Encoding.ASCII.GetBytes(anhang), new ContentType("text", "xml"));
+            body.Attachments.Add("einsatz.xml", Encoding.UTF8.GetBytes(anhang), new ContentType("text", "xml"));
             message.Body = body.ToMessageBody();
             var name = Guid.NewGuid().ToString("N") + ".eml";
             message.WriteTo(Path.Combine(Maildir, "tmp", name));
