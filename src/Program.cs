@@ -237,11 +237,14 @@ namespace RLP_XMLAuswerter
                                         // = Bemerkung setzte
                                         model.Facts = einsatzModel.Bemerkung;
                                         //Ortszusatz ist gefüllt, aber auch die Bemerkung, muss in Properties überführt werden
-                                        model.Properties.Add(new OperationPropertyModel
+                                        if (!String.IsNullOrWhiteSpace(einsatzModel.Ortszusatz))
                                         {
-                                            Key = "Ortszusatz",
-                                            Value = einsatzModel.Ortszusatz
-                                        });
+                                            model.Properties.Add(new OperationPropertyModel
+                                            {
+                                                Key = "Ortszusatz",
+                                                Value = einsatzModel.Ortszusatz
+                                            });
+                                        }
                                     }
                                     model.Keyword = einsatzModel.Einsatzstichwort;
 
