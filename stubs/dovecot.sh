@@ -49,9 +49,10 @@ service imap-login {
 }
 EOF
 
-if [ -f "$dir/run/master.pid" ] && kill -0 "$(cat "$dir/run/master.pid")" 2>/dev/null; then
+if pgrep -F "$dir/run/master.pid" -x dovecot >/dev/null 2>&1; then
   dovecot -c "$dir/dovecot.conf" reload
 else
+  rm -f "$dir/run/master.pid"  # left by a machine that stopped; its number may now be another process's
   dovecot -c "$dir/dovecot.conf"
 fi
 echo "Dovecot läuft auf 127.0.0.1:993, Maildir $dir/Maildir"
