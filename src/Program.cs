@@ -151,10 +151,6 @@ namespace RLP_XMLAuswerter
                                     XDocument doc = XDocument.Parse(deCode);
                                     foreach (XElement Table in doc.Root.Nodes())
                                     {
-                                        if (Table.FirstAttribute.Value == "null")
-                                        {
-                                        }
-
                                         if (Table.FirstAttribute.Value == "Einsaetze")
                                         {
                                             var content = Table.ToString();
@@ -325,12 +321,8 @@ namespace RLP_XMLAuswerter
 
         public static string HtmlToPlainText(string html)
         {
-            const string tagWhiteSpace = @"(>|$)(\W|\n|\r)+<";//matches one or more (white space or line breaks) between '>' and '<'
             const string stripFormatting = @"<[^>]*(>|$)";//match any character between '<' and '>', even when end tag is missing
-            const string lineBreak = @"<(br|BR)\s{0,1}\/{0,1}>";//matches: <br>,<br/>,<br />,<BR>,<BR/>,<BR />
-            var lineBreakRegex = new System.Text.RegularExpressions.Regex(lineBreak, System.Text.RegularExpressions.RegexOptions.Multiline);
             var stripFormattingRegex = new System.Text.RegularExpressions.Regex(stripFormatting, System.Text.RegularExpressions.RegexOptions.Multiline);
-            var tagWhiteSpaceRegex = new System.Text.RegularExpressions.Regex(tagWhiteSpace, System.Text.RegularExpressions.RegexOptions.Multiline);
 
             var text = html;
             //Decode html specific characters
