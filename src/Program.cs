@@ -267,7 +267,7 @@ namespace RLP_XMLAuswerter
                                     model.Properties.Add(new OperationPropertyModel
                                     {
                                         Key = "Einsatzmittel",
-                                        Value = String.Join(", ", VehicleList.ToArray())
+                                        Value = String.Join(", ", VehicleList)
                                     });
                                     try
                                     {
@@ -355,7 +355,6 @@ namespace RLP_XMLAuswerter
                     // Execute the rquest asynchron
                     var response = await client.SendAsync(request);
                     response.EnsureSuccessStatusCode();
-                    var returnwert = await response.Content.ReadAsStringAsync();
                     Logger.Debug($"Statuscode: {response.StatusCode}");
                     Thread.Sleep(5000);
                     return response;
