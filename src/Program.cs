@@ -276,7 +276,7 @@ namespace RLP_XMLAuswerter
                                     catch
                                     {
                                         // Falls nicht geht --> Zeitstempel als Nr
-                                        model.Number = (int)(DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1))).TotalSeconds;
+                                        model.Number = (int)DateTime.UtcNow.Subtract(DateTime.UnixEpoch).TotalSeconds;
                                     }
                            
                                     Logger.Info("".PadRight(59, '='));
