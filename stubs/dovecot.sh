@@ -2,7 +2,7 @@
 # Mail server for runs and tests on this machine: the real Dovecot IMAP server (Debian's dovecot-imapd),
 # on 127.0.0.1:993 with TLS, a certificate for localhost that the machine trusts, and one mailbox:
 # user "alarm", password "geheim", Maildir /var/tmp/rlp-mailbox/Maildir (deliver a mail by writing its file into new/).
-# Runs as root; running it again while Dovecot runs reloads it.
+# Runs as root; running it again while Dovecot answers reloads it.
 set -euo pipefail
 dir=/var/tmp/rlp-mailbox
 
@@ -49,10 +49,11 @@ service imap-login {
 }
 EOF
 
-if pgrep -F "$dir/run/master.pid" -x dovecot >/dev/null 2>&1; then
+# Reload only a Dovecot that answers on the port; a master.pid left by a killed one may name a zombie or another process
+if (exec 3<>/dev/tcp/127.0.0.1/993) 2>/dev/null; then
   dovecot -c "$dir/dovecot.conf" reload
 else
-  rm -f "$dir/run/master.pid"  # left by a machine that stopped; its number may now be another process's
+  rm -f "$dir/run/master.pid"
   dovecot -c "$dir/dovecot.conf"
 fi
 echo "Dovecot läuft auf 127.0.0.1:993, Maildir $dir/Maildir"
